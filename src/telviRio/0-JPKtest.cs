@@ -5,7 +5,6 @@ using System.Xml;
 using System.Windows.Forms;
 
 using Newtonsoft.Json;
-using CAPICOM;
 using System.Security.Cryptography;
 using Ionic.Zip;
 using telviRio;
@@ -110,7 +109,7 @@ namespace telviRio
     /// <summary>
     /// Collects the totals, row counts, messages and per-row lists gathered from the JPK files.
     /// </summary>
-    public class JPKHelper
+    public partial class JPKHelper
     {
         public string systemCode;
         public string schemaVersion;
@@ -129,13 +128,16 @@ namespace telviRio
 
         public StringCollection errors = new StringCollection();
         public StringCollection warnings = new StringCollection();
-        public StringCollection aesZipFiles = new StringCollection();
         public StringCollection FileNames = new StringCollection();
 
         public decimal podatekNalezny = 0;
         public decimal podatekNaliczony = 0;
         public decimal sumaSprzedazy = 0;
         public decimal sumaZakupu = 0;
+        /// <summary>
+        /// The "pliki" fields are meant to hold the control values declared in the files; jpkRead
+        /// compares them with the totals counted from the rows.
+        /// </summary>
         public decimal plikiLiczbaWierszySprzedazy = 0;
         public decimal plikiLiczbaWierszyZakupow = 0;
         public decimal plikiPodatekNalezny = 0;
@@ -161,8 +163,6 @@ namespace telviRio
 
         public List<Object> PozycjeSprzedazy = new List<object>();
         public List<Object> PozycjeZakupu = new List<object>();
-
-        public JPKHelper() { }
 
     }
 }

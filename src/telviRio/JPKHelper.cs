@@ -16,7 +16,7 @@ namespace telviRio
     /// </summary>
     [XmlRoot("JPK")]
     [Serializable]
-    public class JPKHelper
+    public partial class JPKHelper
     {
         // Deklaracja
         public string celZlozenia;
@@ -36,49 +36,12 @@ namespace telviRio
         public string dataDo;
         public bool isDatyPrawidlowe;
         // Tablice sumujace podatki
-        public List<string> numeryKontrahenta = new List<string>();
-        public List<decimal> kwotaSprzedazy = new List<decimal>();
-        public List<String> dowodySprzedazy = new List<string>();
-        public List<string> nazwaKontrahenta = new List<string>();
-        public List<decimal> kwotaZakupu = new List<decimal>();
-        public List<String> dowodyZakupu = new List<string>();
-        public List<string> numeryDostawcy = new List<string>();
-        public List<string> nazwaDostawcy = new List<string>();
         public List<string> dataWystawienia = new List<string>();
         public List<int> numerWiersza = new List<int>();
         public List<bigInvoice> bigInvoiceList = new List<bigInvoice>();
         // wynik calosci
-        public decimal podatekNalezny = 0;
-        public decimal podatekNaliczony = 0;
-        public decimal sumaSprzedazy = 0;
-        public decimal sumaZakupu = 0;
-        public int LiczbaWierszySprzedazy = 0;
-        public int LiczbaWierszyZakupow = 0;
         public int numberOfInvoices = 0;
-        public StringCollection errors;
-        public string systemCode;
-        public string schemaVersion;
-        public string formCode;
-        public string initUpload;
-        /// <summary>
-        /// sumyKeys and sumyValues form parallel key/value lists, since a dictionary would not be
-        /// serialized.
-        /// </summary>
-        public List<string> sumyKeys = new List<string>();
-        public List<decimal> sumyValues = new List<decimal>();
-        /// <summary>
-        /// The "pliki" fields are meant to hold the control values declared in the files; jpkRead
-        /// compares them with the totals counted from the rows.
-        /// </summary>
-        public decimal plikiPodatekNalezny;
-        public decimal plikiPodatekNaliczony;
-        public decimal plikiLiczbaWierszySprzedazy;
-        public decimal plikiLiczbaWierszyZakupow;
-        public bool isplikiLiczbaWierszySprzedazy;
-        public bool isplikiLiczbaWierszyZakupow;
         public List<String> aesZipFiles = new List<String>();
-        public List<String> FileNames = new List<String>();
-        public bool deleteFile;
         public bool isWGODMe = false;
         /// <summary>
         /// The constructor gives every run fresh totals and an empty error list; jpkRead creates a

@@ -1,20 +1,12 @@
 using System.Windows.Forms;
 
-using wyciągarka;
 using Ionic.Zip;
 using System.Xml.Serialization;
 using System.Xml;
-using download;
 
 
-using SecureBlackbox;
-using SecureBlackbox.Base;
-using SecureBlackbox.XML;
-using SecureBlackbox.XMLSecurity;
 using System.Security.Cryptography.X509Certificates;
 
-using System.Data.SQLite;
-using Z = SecureBlackbox.XMLSecurity;
 
 
 namespace telviRio
