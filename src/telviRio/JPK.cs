@@ -726,16 +726,16 @@ namespace telviRio
         }
 
         /// <summary>
-        /// The loop removes up to three largest values straight from the caller's list, because
-        /// cloneL is the same list and not a copy. The indexes it returns are positions after the
-        /// earlier removals, and ties go to the earliest position.
+        /// The loop removes up to three largest values from cloneL, a copy, so the caller's list
+        /// stays whole. The indexes it returns are positions after the earlier removals, and ties
+        /// go to the earliest position.
         /// </summary>
         private static List<int> getIndexsOfThreeTheBigest(List<decimal> lista, StringCollection nazwy, List<object> saveTo)
         {
             string[] nazwyFaktur = new string[nazwy.Count];
             nazwy.CopyTo(nazwyFaktur, 0);
             List<String> tmplista = nazwyFaktur.ToList();
-            List<decimal> cloneL = lista;
+            List<decimal> cloneL = new List<decimal>(lista);
             List<int> biggest = new List<int>();
             for (int i = 0; i < 3; i++)
             {
@@ -745,9 +745,7 @@ namespace telviRio
                 }
                 int _biggestIndex = cloneL.IndexOf(cloneL.Max());
                 biggest.Add(_biggestIndex);
-                // The caller's list is already shortened here, so lista and cloneL point to the
-                // same current item.
-                bigInvoice element = new bigInvoice(lista.ElementAt(_biggestIndex), tmplista.ElementAt(_biggestIndex));
+                bigInvoice element = new bigInvoice(cloneL.ElementAt(_biggestIndex), tmplista.ElementAt(_biggestIndex));
                 saveTo.Add(element);
                 cloneL.RemoveAt(_biggestIndex);
                 tmplista.RemoveAt(_biggestIndex);
