@@ -148,7 +148,7 @@ namespace telviRio
 
                 if (this.clientSocket.ReceiveBufferSize > 0)
                 {
-                    networkStream.Read(bytesFrom, 0, this.clientSocket.ReceiveBufferSize);
+                    networkStream.Read(bytesFrom, 0, bytesFrom.Length);
                     string dataFromClient = System.Text.Encoding.UTF8.GetString(bytesFrom);
                     // The client's request ends with '$'. Bytes after it, including the zero
                     // padding of the buffer, are dropped before parsing. Without a '$', nothing is

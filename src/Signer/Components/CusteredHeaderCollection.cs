@@ -1,0 +1,15 @@
+using System.Net;
+
+namespace Signer.Components
+{
+    /// <summary>
+    /// Request headers that name the host of the address, as the browser sends them.
+    /// </summary>
+    public class CusteredHeaderCollection : WebHeaderCollection
+    {
+        public CusteredHeaderCollection(string host)
+        {
+            Add("Host", host);
+        }
+    }
+}
