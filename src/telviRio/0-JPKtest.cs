@@ -135,7 +135,7 @@ namespace telviRio
         public decimal sumaSprzedazy = 0;
         public decimal sumaZakupu = 0;
         /// <summary>
-        /// The "pliki" fields are meant to hold the control values declared in the files; jpkRead
+        /// The "pliki" fields hold the control values declared in the files; jpkRead
         /// compares them with the totals counted from the rows.
         /// </summary>
         public decimal plikiLiczbaWierszySprzedazy = 0;

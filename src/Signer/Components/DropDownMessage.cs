@@ -20,6 +20,8 @@ namespace Signer.Components
                 comboBox.SelectedIndex = 0;
             }
             Controls.Add(comboBox);
+            // Above the buttons, which are docked to the bottom first.
+            Controls.SetChildIndex(comboBox, 1);
             Button ok = new Button { Text = "OK", AutoSize = true };
             ok.Click += accept;
             buttons.Controls.Add(ok);

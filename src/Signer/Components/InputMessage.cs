@@ -15,6 +15,8 @@ namespace Signer.Components
             InputTextResponse = null;
             TextBox textBox = new TextBox { Dock = DockStyle.Bottom };
             Controls.Add(textBox);
+            // Above the buttons, which are docked to the bottom first.
+            Controls.SetChildIndex(textBox, 1);
             CancelButton = addButton("Anuluj", null);
             AcceptButton = addButton("OK", (sender, e) => InputTextResponse = textBox.Text);
             ActiveControl = textBox;
