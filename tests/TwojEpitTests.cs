@@ -12,7 +12,7 @@ namespace Tests
     public class TwojEpitTests
     {
         [Fact]
-        public void AnswersARequestWithoutNipPeselWith401AndEnds()
+        public void AnswersARequestInSegmentsWithoutNipPeselWith401AndEnds()
         {
             TcpListener free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
@@ -40,7 +40,10 @@ namespace Tests
                 using (NetworkStream stream = client.GetStream())
                 {
                     byte[] request = Encoding.UTF8.GetBytes("<data><podatnikInput><NIPPESEL></NIPPESEL></podatnikInput></data>$");
-                    stream.Write(request, 0, request.Length);
+                    // The request comes in two segments, the '$' only in the second one.
+                    stream.Write(request, 0, 20);
+                    Thread.Sleep(500);
+                    stream.Write(request, 20, request.Length - 20);
                     string answer = new StreamReader(stream, Encoding.UTF8).ReadToEnd();
 
                     Assert.Equal("{\"status\":401,\"value\":\"Nie podano numeru NIP/PESEL\",\"type\":\"err\"}|||||", answer);

@@ -148,11 +148,19 @@ namespace telviRio
 
                 if (this.clientSocket.ReceiveBufferSize > 0)
                 {
-                    networkStream.Read(bytesFrom, 0, bytesFrom.Length);
-                    string dataFromClient = System.Text.Encoding.UTF8.GetString(bytesFrom);
-                    // The client's request ends with '$'. Bytes after it, including the zero
-                    // padding of the buffer, are dropped before parsing. Without a '$', nothing is
-                    // parsed and the flow goes on with empty fields.
+                    // The request may come in several segments, so reading goes on until a '$'
+                    // has come, the client stops sending or the buffer is full.
+                    int received = 0, read;
+                    while (received < bytesFrom.Length && (read = networkStream.Read(bytesFrom, received, bytesFrom.Length - received)) > 0)
+                    {
+                        received += read;
+                        if (Array.IndexOf(bytesFrom, (byte)'$', received - read, read) > -1)
+                            break;
+                    }
+                    string dataFromClient = System.Text.Encoding.UTF8.GetString(bytesFrom, 0, received);
+                    // The client's request ends with '$'. Bytes after it are dropped before
+                    // parsing. Without a '$', nothing is parsed and the flow goes on with empty
+                    // fields.
                     int i2 = dataFromClient.IndexOf("$");
                     if (i2 > -1)
                     {
@@ -629,12 +637,14 @@ window.__TwojeEpitEvent = true;
         }
         public void onLogInCompleted(object sender = null, WebBrowserDocumentCompletedEventArgs e = null)
         {
-            // These timers exist only after the non-pz login path has run. Stopping them keeps a
-            // late tick from clicking the login buttons again while the spouse steps run.
+            // These timers exist only once the non-pz login path has started them. Stopping them
+            // keeps a late tick from clicking the login buttons again while the spouse steps run.
             if (!pz)
             {
-                tryLogInTimer.Stop();
-                userConsentTimer.Stop();
+                if (tryLogInTimer != null)
+                    tryLogInTimer.Stop();
+                if (userConsentTimer != null)
+                    userConsentTimer.Stop();
             }
             Application.DoEvents();
             saveFileLog("onLogInCompleted", false);
