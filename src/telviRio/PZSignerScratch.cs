@@ -141,6 +141,8 @@ namespace telviRio
                         response.Close();
                         response = null;
                     }
+                    // The run ends with a failure saved, as when an error dialog is closed.
+                    FormClosedHandler(null, null);
                 }
             }
         }
@@ -156,7 +158,9 @@ namespace telviRio
             else
             {
                 // The handler is attached before the login button is clicked, so it sees the page
-                // that loads after submission.
+                // that loads after submission. One left from a failed attempt is removed first, so
+                // it runs once.
+                browser.DocumentCompleted -= new WebBrowserDocumentCompletedEventHandler(onLogInCompleted);
                 browser.DocumentCompleted += new WebBrowserDocumentCompletedEventHandler(onLogInCompleted);
             }
             progress(20);
@@ -404,29 +408,32 @@ namespace telviRio
             wr.Method = "POST";
             wr.KeepAlive = true;
 
-            Stream rs = wr.GetRequestStream();
-
-            rs.Write(boundarybytes, 0, boundarybytes.Length);
-
-            // The part header uses only the file name, not its directory, and is encoded as UTF-8
-            // so non-ASCII names survive.
-            string formitem = string.Format("Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"\r\nContent-Type: {2}\r\n\r\n", paramName, Path.GetFileName(file), contentType);
-            byte[] formitembytes = System.Text.Encoding.UTF8.GetBytes(formitem);
-            rs.Write(formitembytes, 0, formitembytes.Length);
-
-            FileStream fileStream = new FileStream(file, FileMode.Open, FileAccess.Read);
-            byte[] buffer = new byte[4096];
-            int bytesRead = 0;
-            while ((bytesRead = fileStream.Read(buffer, 0, buffer.Length)) != 0)
+            // The streams are closed on every path, also when the file cannot be opened or a
+            // write fails.
+            using (Stream rs = wr.GetRequestStream())
             {
-                rs.Write(buffer, 0, bytesRead);
-            }
-            fileStream.Close();
+                rs.Write(boundarybytes, 0, boundarybytes.Length);
 
-            // The closing boundary ends with "--", which marks the end of the multipart body.
-            byte[] trailer2 = System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundary + "--\r\n"); ;
-            rs.Write(trailer2, 0, trailer2.Length);
-            rs.Close();
+                // The part header uses only the file name, not its directory, and is encoded as UTF-8
+                // so non-ASCII names survive.
+                string formitem = string.Format("Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"\r\nContent-Type: {2}\r\n\r\n", paramName, Path.GetFileName(file), contentType);
+                byte[] formitembytes = System.Text.Encoding.UTF8.GetBytes(formitem);
+                rs.Write(formitembytes, 0, formitembytes.Length);
+
+                using (FileStream fileStream = new FileStream(file, FileMode.Open, FileAccess.Read))
+                {
+                    byte[] buffer = new byte[4096];
+                    int bytesRead = 0;
+                    while ((bytesRead = fileStream.Read(buffer, 0, buffer.Length)) != 0)
+                    {
+                        rs.Write(buffer, 0, bytesRead);
+                    }
+                }
+
+                // The closing boundary ends with "--", which marks the end of the multipart body.
+                byte[] trailer2 = System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundary + "--\r\n"); ;
+                rs.Write(trailer2, 0, trailer2.Length);
+            }
 
             WebResponse wresp = null;
             try
