@@ -11,9 +11,9 @@ namespace ConsoleApplication1
         public static string fileOut;
         static void Main(string[] args)
         {
-            // Two arguments are enough to pass this check, but "jpk_read" reads three and
-            // "jpk_prepare" reads five, so fewer arguments throw IndexOutOfRangeException.
-            if (args.Length < 2)
+            // At least two arguments, and as many as the command reads: three for "jpk_read", five
+            // for "jpk_prepare".
+            if (args.Length < 2 || (args[0] == "jpk_read" && args.Length < 3) || (args[0] == "jpk_prepare" && args.Length < 5))
             {
                 Console.WriteLine("You must specify arguments");
             }
