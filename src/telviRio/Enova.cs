@@ -185,7 +185,7 @@ namespace telviRio
                         "t2.AdresKodPocztowy AS zam_KodPocztowy, t2.AdresPoczta AS zam_Poczta, t2.AdresMiejscowosc AS zam_Miejscowosc, t2.AdresGmina AS zam_Gmina, t2.AdresPowiat AS zam_Powiat, t2.AdresWojewodztwo AS zam_Wojewodztwo, t2.AdresKodKraju AS zam_Kraj, t2.AdresUlica AS zam_Ulica, t2.AdresNrDomu AS zam_NrDomu, t2.AdresNrLokalu AS zam_NrLokalu, t2.AdresTelefon AS zam_Telefon, t2.AdresFaks AS zam_Faks, " +
                         "t3.AdresKodPocztowy AS kor_KodPocztowy, t3.AdresPoczta AS kor_Poczta, t3.AdresMiejscowosc AS kor_Miejscowosc, t3.AdresGmina AS kor_Gmina, t3.AdresPowiat AS kor_Powiat, t3.AdresWojewodztwo AS kor_Wojewodztwo, t3.AdresKodKraju AS kor_Kraj, t3.AdresUlica AS kor_Ulica, t3.AdresNrDomu AS kor_NrDomu, t3.AdresNrLokalu AS kor_NrLokalu, t3.AdresTelefon AS kor_Telefon, t3.AdresFaks AS kor_Faks, t6.KodUrzeduSkarbowego AS KodUrzedu " +
                         "FROM PracHistorie t0 LEFT JOIN Adresy t1 ON (t1.HostType = 'PracHistorie') and (t1.Host = t0.ID) and (t1.Typ = 4) LEFT JOIN Adresy t2 ON (t2.HostType = 'PracHistorie') and (t2.Host = t0.ID) and (t2.Typ = 5) LEFT JOIN Adresy t3 ON (t3.HostType = 'PracHistorie') and (t3.Host = t0.ID) and (t3.Typ = 2) LEFT JOIN PracHistorie2 t4 ON t4.Host = t0.Pracownik " +
-                        "LEFT JOIN RachBankPodmiot t5 ON (t5.Podmiot = t0.Pracownik) and  (t5.PodmiotType = 'Pracownicy') LEFT JOIN UrzedySkarbowe t6 ON t6.ID = t0.Pracownik " +
+                        "LEFT JOIN RachBankPodmiot t5 ON (t5.Podmiot = t0.Pracownik) and  (t5.PodmiotType = 'Pracownicy') LEFT JOIN UrzedySkarbowe t6 ON t6.ID = t0.UrzadSkarbowy " +
                         "LEFT JOIN Banki t7 ON (t7.ID = t5.RachunekBank) WHERE t0.Pracownik = @id AND (t0.AktualnoscFrom<CONVERT(datetime,getdate(),101)) order by t0.Pracownik desc, t0.AktualnoscFrom desc, t5.Priorytet, t5.ID";
 
                         SqlDataAdapter sda1 = new SqlDataAdapter(selectSQL, connection);
@@ -627,9 +627,10 @@ namespace telviRio
 
             serializer.Serialize(writerStringFormat, data, ns);
 
-            // StreamWriter overwrites any existing file at filePath and writes it as UTF-8. The
-            // content is the serialized XML followed by a line break.
-            StreamWriter writer = new StreamWriter(filePath);
+            // StreamWriter overwrites any existing file at filePath and writes it in the encoding
+            // that the XML declaration names (UTF-16). The content is the serialized XML followed
+            // by a line break.
+            StreamWriter writer = new StreamWriter(filePath, false, Encoding.Unicode);
             writer.WriteLine(writerStringFormat.ToString());
             writer.Flush();
             writer.Close();

@@ -305,7 +305,7 @@ namespace telviRio
                                     personCompanyRecord.REGON = rdr["Regon"].ToString();
                                     personCompanyRecord.PESEL = rdr["Pesel"].ToString();
                                     personCompanyRecord.Telefon = rdr["Telefon"].ToString();
-                                    personCompanyRecord.IBAN = rdr["Fax"].ToString();
+                                    personCompanyRecord.Faks = rdr["Fax"].ToString();
                                     personCompanyRecord.mailPrzedst = rdr["Email"].ToString();
                                     // Only "1" maps to "K"; every other value, including empty,
                                     // becomes "M".
@@ -384,7 +384,7 @@ namespace telviRio
                 DatabasePath = fileSource;
             }
 
-            if (DatabasePath.Substring(0,2) == @"\\")
+            if (DatabasePath != null && DatabasePath.StartsWith(@"\\"))
             {
                 DatabasePath = @"\\" + DatabasePath;
             }
@@ -416,8 +416,9 @@ namespace telviRio
 
             xs.Serialize(sww, importedData, names);
 
-            // Any existing file at fileOut is overwritten, not appended to.
-            StreamWriter wr = new StreamWriter(fileOut);
+            // Any existing file at fileOut is overwritten, not appended to, in the encoding that
+            // the XML declaration names.
+            StreamWriter wr = new StreamWriter(fileOut, false, Encoding.Unicode);
             wr.WriteLine(sww.ToString());
             wr.Flush();
             wr.Close();
@@ -608,7 +609,7 @@ namespace telviRio
 
             xs.Serialize(sww, importedData, names);
 
-            StreamWriter wr = new StreamWriter(fileOut);
+            StreamWriter wr = new StreamWriter(fileOut, false, Encoding.Unicode);
             wr.WriteLine(sww.ToString());
             wr.Flush();
             wr.Close();
@@ -644,7 +645,7 @@ namespace telviRio
             {
                 confFileData = "<GofinConfig>\n";
                 confFileData += "\t<IsInstalled>" + true.ToString() + "</IsInstalled>\n";
-                confFileData += "\t<GofinDatabase>" + DatabasePath + "</GofinDatabase>\n";
+                confFileData += "\t<GofinDatabase>" + System.Security.SecurityElement.Escape(DatabasePath) + "</GofinDatabase>\n";
                 confFileData += "</GofinConfig>";
             }
             catch (Exception e)

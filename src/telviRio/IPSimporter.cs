@@ -13,13 +13,15 @@ namespace telviRio
     {
         public String ReadRegistry()
         {
-            // Passing an empty machine name opens the local machine's hive.
-            RegistryKey localRegistryKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, @"");
-            RegistryKey ipsPathKey = localRegistryKey.OpenSubKey(@"SOFTWARE\IPSPI\FromIPS\Params");
             string ipsPathKeyValue = null;
-
-            if(ipsPathKey != null)
-                ipsPathKeyValue = ipsPathKey.GetValue("LastPath").ToString();
+            // Passing an empty machine name opens the local machine's hive.
+            using (RegistryKey localRegistryKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, @""))
+            using (RegistryKey ipsPathKey = localRegistryKey.OpenSubKey(@"SOFTWARE\IPSPI\FromIPS\Params"))
+            {
+                // A key without LastPath leaves the value null.
+                if(ipsPathKey != null)
+                    ipsPathKeyValue = ipsPathKey.GetValue("LastPath")?.ToString();
+            }
 
             string ipsPath = null;
 
@@ -294,9 +296,7 @@ namespace telviRio
                                     pcr.PosiadaczRachunku = daneIniFile.GetSetting(String.Format("wariant-{0}", danestWariantyKey), "posiadaczKontaBank");
 
                                     pcr.RodzajDzialalnosci = daneIniFile.GetSetting(String.Format("wariant-{0}", danestWariantyKey), "rodzDzial");
-                                    // The second read overwrites the first, so rodzDzial_2 wins
-                                    // whenever both reads run.
-                                    pcr.RodzajDzialalnosci = daneIniFile.GetSetting(String.Format("wariant-{0}", danestWariantyKey), "rodzDzial_2");
+                                    pcr.RodzajDzialalnosci2 = daneIniFile.GetSetting(String.Format("wariant-{0}", danestWariantyKey), "rodzDzial_2");
                                     pcr.KGN = daneIniFile.GetSetting(String.Format("wariant-{0}", danestWariantyKey), "KGN");
                                     pcr.EKD = daneIniFile.GetSetting(String.Format("wariant-{0}", danestWariantyKey), "EKD");
                                     pcr.KGN2 = daneIniFile.GetSetting(String.Format("wariant-{0}", danestWariantyKey), "KGN_2");
@@ -532,13 +532,15 @@ namespace telviRio
             // declarations to the root element.
             xsWelcome.Serialize(stringWriter, resultImportData, namespaces);
 
-            // This overwrites any existing file at filePath. WriteLine appends a trailing newline
-            // after the XML.
-            System.IO.StreamWriter file = new System.IO.StreamWriter(filePath);
-            string menuXML = stringWriter.ToString();
-            file.WriteLine(menuXML);
-            file.Flush();
-            file.Close();
+            // This overwrites any existing file at filePath, in the encoding that the XML
+            // declaration names. WriteLine appends a trailing newline after the XML. The file is
+            // closed also when a write fails.
+            using (System.IO.StreamWriter file = new System.IO.StreamWriter(filePath, false, Encoding.Unicode))
+            {
+                string menuXML = stringWriter.ToString();
+                file.WriteLine(menuXML);
+                file.Flush();
+            }
         }        
     }
 
