@@ -371,12 +371,12 @@ namespace telviRio
         {
             HttpWebRequest webReq = (HttpWebRequest)WebRequest.Create(url);
             // The request's private header collection is replaced by reflection with a
-            // CusteredHeaderCollection for the host. This relies on the field name
+            // HostHeaderCollection for the host. This relies on the field name
             // "_HttpRequestHeaders" existing in the framework build in use.
             FieldInfo fieldInfo = webReq.GetType().GetField("_HttpRequestHeaders",
                                     BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.GetField);
             Uri uri = new Uri(url);
-            var headers = new CusteredHeaderCollection(uri.Host);
+            var headers = new HostHeaderCollection(uri.Host);
             fieldInfo.SetValue(webReq, headers);
             webReq.Proxy = null;
             // Cookies are read from the browser's store for this URI, so the request shares the

@@ -5,9 +5,9 @@ namespace Signer.Components
     /// <summary>
     /// Request headers that name the host of the address, as the browser sends them.
     /// </summary>
-    public class CusteredHeaderCollection : WebHeaderCollection
+    public class HostHeaderCollection : WebHeaderCollection
     {
-        public CusteredHeaderCollection(string host)
+        public HostHeaderCollection(string host)
         {
             Add("Host", host);
         }
