@@ -6,6 +6,5 @@ namespace telviRio
     static class Config
     {
         public const string SELMEVIA_SCHEMA_LOCATION = "https://secure.selmevia.example/files/selmevia/schemas/";
-        public const string SCHEMA_SERVER_URL = SELMEVIA_SCHEMA_LOCATION;
     }
 }

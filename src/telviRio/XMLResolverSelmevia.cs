@@ -27,46 +27,44 @@ namespace telviRio
         }
         public override object GetEntity(Uri absoluteUri, string role, Type ofObjectToReturn)
         {
-	   string AU = absoluteUri.AbsoluteUri;
-           Uri SelmeViaURI = null;
-           if (AU.StartsWith("http://jpk.mf.gov.pl/", StringComparison.Ordinal))
+	   string uri = absoluteUri.AbsoluteUri;
+           Uri selmeviaUri = null;
+           if (uri.StartsWith("http://jpk.mf.gov.pl/", StringComparison.Ordinal))
            {
-               AU = Config.SELMEVIA_SCHEMA_LOCATION + AU.Replace("/", "_").Replace(':', '_').Trim();
-               SelmeViaURI = new System.Uri(AU);
+               uri = Config.SELMEVIA_SCHEMA_LOCATION + uri.Replace("/", "_").Replace(':', '_').Trim();
+               selmeviaUri = new System.Uri(uri);
            }
-           if (AU.StartsWith("http://crd.gov.pl/", StringComparison.Ordinal) && ( AU.Substring(AU.Length -3, 3) != "xsd"))
+           if (uri.StartsWith("http://crd.gov.pl/", StringComparison.Ordinal) && ( uri.Substring(uri.Length -3, 3) != "xsd"))
            {
-               SelmeViaURI = new System.Uri(AU + "schemat.xsd");
+               selmeviaUri = new System.Uri(uri + "schemat.xsd");
            }
-           string AU_SN = AU.Trim();
-           AU_SN = AU_SN.Replace(Config.SCHEMA_SERVER_URL, "");
-           AU_SN = AU_SN.Replace(Config.SELMEVIA_SCHEMA_LOCATION, "");
-           AU_SN = AU_SN.Replace("https://secure.selmevia.example/files/selmevia/schemas/", "");
-           AU_SN = AU_SN.Replace("/", "_").Replace(':', '_').Trim();
-           if (AU_SN.Length > 99)
+           string schemaFileName = uri.Trim();
+           schemaFileName = schemaFileName.Replace(Config.SELMEVIA_SCHEMA_LOCATION, "");
+           schemaFileName = schemaFileName.Replace("/", "_").Replace(':', '_').Trim();
+           if (schemaFileName.Length > 99)
            {
-               AU_SN = AU_SN.Substring(0, 95) + ".xsd";
+               schemaFileName = schemaFileName.Substring(0, 95) + ".xsd";
            }
-           if (!_fileExists(schemaDir + "\\" +AU_SN) && AU_SN.Substring(AU_SN.Length-4) != ".xsd")
+           if (!_fileExists(schemaDir + "\\" +schemaFileName) && schemaFileName.Substring(schemaFileName.Length-4) != ".xsd")
            {
-               AU_SN = AU_SN + "schemat.xsd";
+               schemaFileName = schemaFileName + "schemat.xsd";
            }
-           if (_fileExists(schemaDir + "\\" + AU_SN))
+           if (_fileExists(schemaDir + "\\" + schemaFileName))
            {
-               System.IO.Stream resultStream = new System.IO.FileStream( schemaDir + "\\" + AU_SN , System.IO.FileMode.Open, System.IO.FileAccess.Read);
+               System.IO.Stream resultStream = new System.IO.FileStream( schemaDir + "\\" + schemaFileName , System.IO.FileMode.Open, System.IO.FileAccess.Read);
                return resultStream;
            }
            else
             {
-               if (SelmeViaURI == null)
+               if (selmeviaUri == null)
                {
-                  SelmeViaURI = new System.Uri(Config.SELMEVIA_SCHEMA_LOCATION + AU_SN);
+                  selmeviaUri = new System.Uri(Config.SELMEVIA_SCHEMA_LOCATION + schemaFileName);
                }
 
                object result = null;
                try
                {
-                  result = base.GetEntity(SelmeViaURI, role, ofObjectToReturn);
+                  result = base.GetEntity(selmeviaUri, role, ofObjectToReturn);
                }
                catch (Exception)
                {
@@ -77,7 +75,7 @@ namespace telviRio
                   catch (Exception exception2)
                   {
                      string originalText = (absoluteUri != null) ? absoluteUri.ToString() : null;
-                     string selmeViaText = (SelmeViaURI != null) ? SelmeViaURI.ToString() : null;
+                     string selmeViaText = (selmeviaUri != null) ? selmeviaUri.ToString() : null;
                      throw new Exception("Nie znaleziono schematu: " + originalText + ", " + selmeViaText + ". " + exception2.Message, exception2);
                   }
                }
