@@ -57,7 +57,7 @@ namespace telviRio
             jpk_helper = new JPKHelper();
             // Only the exact string "1" selects the test certificate; any other value uses the
             // production one.
-            bool test = _test == "1" ? true : false;
+            bool test = _test == "1";
 
             string[] filesIn = Directory.GetFiles(_fileIn);
             Program.fileOut = _fileOut;
@@ -82,7 +82,7 @@ namespace telviRio
                 byte[][] hashValues = new byte[1][];
                 List<string> filesOut = new List<string>();
                 jpkRead(filesIn, true, filesOut, hashValues, false, schemaUrl);
-                string initUpl = File.ReadAllText(AppDomain.CurrentDomain.BaseDirectory + "initUploadDocument.xml");
+                string initUploadDocumentTemplate = File.ReadAllText(AppDomain.CurrentDomain.BaseDirectory + "initUploadDocument.xml");
                 string initUploadDocument = "";
 
 
@@ -93,7 +93,7 @@ namespace telviRio
                     // The SHA-256 hash is of the plain XML before zipping, while the MD5 hashes
                     // below are of the encrypted parts.
                     byte[] hashValue = hashValues[x];
-                    string fileom = filesOut[x];
+                    string fileOut = filesOut[x];
                     using (ZipFile zip = new ZipFile())
                     {
                         // -1 turns off parallel deflate whatever the file size.
@@ -104,8 +104,8 @@ namespace telviRio
                         // GetTempFileName creates an empty file under its own name; only the name
                         // with ".zip" added is written, so that empty file is left behind.
                         string tmpfile = Path.GetTempFileName() + ".zip";
-                        ZipEntry ze = zip.AddFile(fileom, string.Empty);
-                        zip.Comment = String.Format("Plik ZIP stworzony przez aplikację Contoso sp. z o.o. sp. k.");
+                        zip.AddFile(fileOut, string.Empty);
+                        zip.Comment = "Plik ZIP stworzony przez aplikację Contoso sp. z o.o. sp. k.";
                         zip.Save(tmpfile);
                         FileInfo zipFileInfo = null;
                         string FileSignature = "";
@@ -168,7 +168,7 @@ namespace telviRio
                         }
                         // The document-level FileName and ContentLength come from the last part
                         // handled in the loop, so with one part they describe that part.
-                        initUploadDocument += initUpl
+                        initUploadDocument += initUploadDocumentTemplate
                             .Replace("[systemCode]", jpk_helper.systemCode)
                             .Replace("[schemaVersion]", jpk_helper.schemaVersion)
                             .Replace("[FormCode]", jpk_helper.formCode)
@@ -183,10 +183,10 @@ namespace telviRio
 
                 // The per-document entries are built first because the outer template takes them
                 // all at once through [Documents].
-                string initUplo = File.ReadAllText(AppDomain.CurrentDomain.BaseDirectory + "initUpload.xml");
-                initUplo = initUplo.Replace("[EncryptionKey]", Convert.ToBase64String(key))
+                string initUpload = File.ReadAllText(AppDomain.CurrentDomain.BaseDirectory + "initUpload.xml");
+                initUpload = initUpload.Replace("[EncryptionKey]", Convert.ToBase64String(key))
                     .Replace("[Documents]", initUploadDocument);
-                jpk_helper.initUpload = initUplo;
+                jpk_helper.initUpload = initUpload;
             }
             writeJPK();
         }
@@ -211,15 +211,6 @@ namespace telviRio
                 {
                     diskFileName = _fileIn;
                     ZipFile zip1 = new ZipFile(_fileIn);
-                    int liczba_plikow_w_zip = 0;
-                    foreach (ZipEntry e in zip1) // get liczba plikow
-                    {
-                        if (e.Attributes != FileAttributes.Directory)
-                        {
-                            liczba_plikow_w_zip++;
-                        }
-                    }
-
                     // The new temp file's name is reused: the file is deleted and a folder is
                     // created under the same unique name.
                     string unzipDir = Path.GetTempFileName();
@@ -254,22 +245,21 @@ namespace telviRio
 
             // Two scratch files are passed to validateXML and filled with lines to be copied into
             // a merged file.
-            string zipFile = Path.GetTempFileName();
-            string zipWierszeFile = Path.GetTempFileName();
-            StreamWriter fout = new StreamWriter(zipFile);
-            StreamWriter foutWiersze = new StreamWriter(zipWierszeFile);
+            string sprzedazFile = Path.GetTempFileName();
+            string zakupFile = Path.GetTempFileName();
+            StreamWriter foutSprzedaz = new StreamWriter(sprzedazFile);
+            StreamWriter foutZakup = new StreamWriter(zakupFile);
 
             for (int p = 0; p < tmpZipFilesIn.Count; p++)
             {
                 string _fileIn = tmpZipFilesIn[p];
-                FileInfo fileIn = new FileInfo(_fileIn);
 
                 // validateXML adds each file's counts and totals to the same jpk_helper, so the
                 // checks below cover all the files together.
-                validateXML(_fileIn, true, true, fout, foutWiersze, schemaUrl);
+                validateXML(_fileIn, true, true, foutSprzedaz, foutZakup, schemaUrl);
             }
-            fout.Close();
-            foutWiersze.Close();
+            foutSprzedaz.Close();
+            foutZakup.Close();
 
 
             if (tmpZipFilesIn.Count > 0)
@@ -298,7 +288,7 @@ namespace telviRio
 
                 // Only these three JPK_VAT variants can be merged or given rebuilt control
                 // sections.
-                bool isSettingsNeeded = jpk_helper.systemCode == "JPK_VAT (1)" || jpk_helper.systemCode == "JPK_VAT (2)" || jpk_helper.systemCode == "JPK_VAT (3)";
+                bool isJpkVat = jpk_helper.systemCode == "JPK_VAT (1)" || jpk_helper.systemCode == "JPK_VAT (2)" || jpk_helper.systemCode == "JPK_VAT (3)";
 
 
 
@@ -306,33 +296,33 @@ namespace telviRio
                 // The file is rebuilt when there are several inputs, when the input is CSV, or
                 // when a JPK_VAT file has no usable control row counts.
                 if (tmpZipFilesIn.Count > 1 || fromCsv
-                    || (isSettingsNeeded
+                    || (isJpkVat
                       && ((!jpk_helper.isplikiLiczbaWierszyZakupow
                       && !jpk_helper.isplikiLiczbaWierszySprzedazy)
                     || (jpk_helper.LiczbaWierszySprzedazy <= 0 && jpk_helper.LiczbaWierszyZakupow <= 0))))
                 {
-                    if (isSettingsNeeded)
+                    if (isJpkVat)
                     {
                         // The first file supplies the header up to the end of Podmiot1; the rows
                         // of all files come from the scratch files.
                         FileInfo fileIn = new FileInfo(tmpZipFilesIn[0]);
                         StreamReader fin = new StreamReader(tmpZipFilesIn[0]);
-                        string zipfile = Path.GetTempPath() + "\\" + fileIn.Name + ".xml";
-                        StreamWriter fou = new StreamWriter(zipfile);
+                        string mergedFile = Path.GetTempPath() + "\\" + fileIn.Name + ".xml";
+                        StreamWriter fou = new StreamWriter(mergedFile);
                         bool written = false;
-                        string startTag = null;
+                        string prefix = null;
                         while (!fin.EndOfStream)
                         {
                             string sline = fin.ReadLine();
                             // The namespace prefix is taken from the first line that has the root
                             // element. An unprefixed "<JPK" gives an empty prefix, and ":JPK" is
                             // read backwards to the '<'. For example "<tns:JPK" gives "tns:".
-                            if (startTag == null)
+                            if (prefix == null)
                             {
                                 int startIndex = sline.IndexOf("<JPK");
                                 if (startIndex != -1)
                                 {
-                                    startTag = "";
+                                    prefix = "";
                                 }
                                 else
                                 {
@@ -343,15 +333,15 @@ namespace telviRio
                                         // and "tns:" + "Podmiot1" makes the full element name.
                                         while (startIndex >= 0 && sline[startIndex] != '<')
                                         {
-                                            startTag = sline[startIndex] + startTag;
+                                            prefix = sline[startIndex] + prefix;
                                             startIndex--;
                                         }
                                     }
                                 }
                             }
-                            if (startTag != null)
+                            if (prefix != null)
                             {
-                                string pattern = "</" + startTag + "Podmiot1>";
+                                string pattern = "</" + prefix + "Podmiot1>";
                                 int index = sline.IndexOf(pattern);
                                 if (index != -1)
                                 {
@@ -360,29 +350,28 @@ namespace telviRio
                                     // The file is put together in the schema's order: header, sale
                                     // rows, sale control, purchase rows, purchase control, closing
                                     // root tag.
-                                    writeFile(zipFile, fou);
-                                    // ctrol
+                                    writeFile(sprzedazFile, fou);
                                     if (jpk_helper.LiczbaWierszySprzedazy > 0)
                                     {
                                         // The decimal comma of Polish number formatting is
                                         // replaced with the XSD decimal point.
-                                        fou.WriteLine("<" + startTag + "SprzedazCtrl><" + startTag +
+                                        fou.WriteLine("<" + prefix + "SprzedazCtrl><" + prefix +
                                             "LiczbaWierszySprzedazy>" + jpk_helper.LiczbaWierszySprzedazy.ToString() +
-                                            "</" + startTag + "LiczbaWierszySprzedazy><" + startTag +
-                                            "PodatekNalezny>" + jpk_helper.podatekNalezny.ToString().Replace(",", ".") + "</" + startTag +
-                                            "PodatekNalezny></" + startTag +
+                                            "</" + prefix + "LiczbaWierszySprzedazy><" + prefix +
+                                            "PodatekNalezny>" + jpk_helper.podatekNalezny.ToString().Replace(",", ".") + "</" + prefix +
+                                            "PodatekNalezny></" + prefix +
                                             "SprzedazCtrl>");
                                     }
-                                    writeFile(zipWierszeFile, fou);
+                                    writeFile(zakupFile, fou);
                                     if (jpk_helper.LiczbaWierszyZakupow > 0)
                                     {
-                                        fou.WriteLine("<" + startTag + "ZakupCtrl><" +
-                                            startTag + "LiczbaWierszyZakupow>" + jpk_helper.LiczbaWierszyZakupow.ToString() +
-                                            "</" + startTag + "LiczbaWierszyZakupow><" + startTag + "PodatekNaliczony>" +
-                                            jpk_helper.podatekNaliczony.ToString().Replace(",", ".") + "</" + startTag + "PodatekNaliczony></" +
-                                            startTag + "ZakupCtrl>");
+                                        fou.WriteLine("<" + prefix + "ZakupCtrl><" +
+                                            prefix + "LiczbaWierszyZakupow>" + jpk_helper.LiczbaWierszyZakupow.ToString() +
+                                            "</" + prefix + "LiczbaWierszyZakupow><" + prefix + "PodatekNaliczony>" +
+                                            jpk_helper.podatekNaliczony.ToString().Replace(",", ".") + "</" + prefix + "PodatekNaliczony></" +
+                                            prefix + "ZakupCtrl>");
                                     }
-                                    fou.WriteLine("</" + startTag + "JPK>");
+                                    fou.WriteLine("</" + prefix + "JPK>");
                                     written = true;
                                     // Everything after Podmiot1 in the first file is dropped,
                                     // since its rows and controls have already been replaced.
@@ -395,11 +384,11 @@ namespace telviRio
                         fin.Close();
                         if (written)
                         {
-                            filesOut.Add(zipfile);
+                            filesOut.Add(mergedFile);
                             // A fresh helper is used so that the merged file is counted alone when
                             // it is checked again, not added to the totals from the inputs.
                             jpk_helper = new JPKHelper();
-                            validateXML(zipfile, false, true, null, null, schemaUrl);
+                            validateXML(mergedFile, false, true, null, null, schemaUrl);
                         }
                         else
                         {
@@ -481,18 +470,18 @@ namespace telviRio
         /// </summary>
         public static void convertToUTF8(string toConvert)
         {
-            Encoding unicode = Encoding.GetEncoding(1250);
-            Encoding iso = Encoding.UTF8;
-            byte[] unicodeBytes = unicode.GetBytes(toConvert);
-            byte[] isoBytes = Encoding.Convert(unicode, iso, unicodeBytes);
-            toConvert = Encoding.UTF8.GetString(isoBytes);
+            Encoding windows1250 = Encoding.GetEncoding(1250);
+            Encoding utf8 = Encoding.UTF8;
+            byte[] windows1250Bytes = windows1250.GetBytes(toConvert);
+            byte[] utf8Bytes = Encoding.Convert(windows1250, utf8, windows1250Bytes);
+            toConvert = Encoding.UTF8.GetString(utf8Bytes);
         }
 
         /// <summary>
         /// Rewrites a file declared as windows-1250 as UTF-8 without a BOM. The whole first line is
         /// lowercased when the declaration is changed.
         /// </summary>
-        public static void isWindows1250(string fileName)
+        public static void convertFromWindows1250(string fileName)
         {
             string firstline = File.ReadAllLines(fileName).First();
             if (firstline.ToLower().IndexOf("encoding=\"windows-1250\"") > -1)
@@ -578,7 +567,7 @@ namespace telviRio
             string[] kSprzedazVAT = new string[] { };
             string[] kKorektaVAT = new string[] { };
             string[] kNaliczonyVAT = new string[] { };
-            string[] kSprzadaz = new string[] { };
+            string[] kSprzedaz = new string[] { };
             string[] kZakup = new string[] { };
             // For any other system code all the arrays stay empty, so the K_ amounts are only
             // totalled per key.
@@ -588,7 +577,7 @@ namespace telviRio
                     kSprzedazVAT = new string[] { "K_16", "K_18", "K_20", "K_24", "K_26", "K_28", "K_30", "K_33", "K_35", "K_36", "K_37" };
                     kKorektaVAT = new string[] { "K_38" };
                     kNaliczonyVAT = new string[] { "K_43", "K_45", "K_46", "K_47", "K_48" };
-                    kSprzadaz = new string[] { };
+                    kSprzedaz = new string[] { };
                     kZakup = new string[] { };
                     break;
                 case "JPK_VAT (2)":
@@ -596,7 +585,7 @@ namespace telviRio
                     kSprzedazVAT = new string[] { "K_16", "K_18", "K_20", "K_24", "K_26", "K_28", "K_30", "K_33", "K_35", "K_36", "K_37" };
                     kKorektaVAT = new string[] { "K_38", "K_39" };
                     kNaliczonyVAT = new string[] { "K_44", "K_46", "K_47", "K_48", "K_49", "K_50" };
-                    kSprzadaz = new string[] { "K_10", "K_11", "K_12", "K_13", "K_14", "K_15", "K_17", "K_19", "K_21", "K_22", "K_23", "K_25", "K_27", "K_29", "K_31", "K_32", "K_34" };
+                    kSprzedaz = new string[] { "K_10", "K_11", "K_12", "K_13", "K_14", "K_15", "K_17", "K_19", "K_21", "K_22", "K_23", "K_25", "K_27", "K_29", "K_31", "K_32", "K_34" };
                     kZakup = new string[] { "K_43", "K_45" };
                     break;
             }
@@ -622,7 +611,7 @@ namespace telviRio
                             {
                                 string KName = reader.LocalName;
                                 tmpAmount = reader.ReadElementContentAsDecimal();
-                                if (kSprzadaz.Contains(KName))
+                                if (kSprzedaz.Contains(KName))
                                 {
                                     person.sumaSprzedazy += tmpAmount;
                                 }

@@ -13,12 +13,13 @@ namespace telviRio
         /// Checks one JPK file against its schema and adds what it holds to jpk_helper: the header,
         /// the counted rows with their sums, and the control values that the file declares. The
         /// schema is the one named by schemaUrl, or by the file's namespace when schemaUrl is empty.
-        /// With merge set, the sale rows are copied to fout and the purchase rows to foutWiersze,
-        /// numbered on from the rows of the files before, for jpkRead to join into one file.
+        /// With merge set, the sale rows are copied to foutSprzedaz and the purchase rows to
+        /// foutZakup, numbered on from the rows of the files before, for jpkRead to join into one
+        /// file.
         /// </summary>
-        private static void validateXML(string file, bool merge, bool validate, StreamWriter fout, StreamWriter foutWiersze, String schemaUrl)
+        private static void validateXML(string file, bool merge, bool validate, StreamWriter foutSprzedaz, StreamWriter foutZakup, String schemaUrl)
         {
-            isWindows1250(file);
+            convertFromWindows1250(file);
             int lpSprzedazy = jpk_helper.LiczbaWierszySprzedazy;
             int lpZakupu = jpk_helper.LiczbaWierszyZakupow;
             int firstSprzedaz = jpk_helper.dowodySprzedazy.Count;
@@ -82,8 +83,8 @@ namespace telviRio
                 readSumy(File.ReadAllText(file));
                 if (merge)
                 {
-                    copyRows(file, prefix + "SprzedazWiersz", prefix + "LpSprzedazy", lpSprzedazy, fout);
-                    copyRows(file, prefix + "ZakupWiersz", prefix + "LpZakupu", lpZakupu, foutWiersze);
+                    copyRows(file, prefix + "SprzedazWiersz", prefix + "LpSprzedazy", lpSprzedazy, foutSprzedaz);
+                    copyRows(file, prefix + "ZakupWiersz", prefix + "LpZakupu", lpZakupu, foutZakup);
                 }
             }
             catch (Exception e)
