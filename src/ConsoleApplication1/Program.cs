@@ -36,18 +36,18 @@ namespace ConsoleApplication1
         {
         }
 
-        public static void rl()
+        public static void readLine()
         {
             string line = Console.ReadLine();
             Console.WriteLine(line);
         }
 
-        public static void wl(string line)
+        public static void writeLine(string line)
         {
             Console.WriteLine(line);
         }
 
-        public static void wr(string line)
+        public static void write(string line)
         {
             Console.Write(line);
         }

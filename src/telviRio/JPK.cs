@@ -698,7 +698,7 @@ namespace telviRio
                 using (XmlWriter writer = XmlWriter.Create(sww))
                 {
                     ser.Serialize(writer, jpk_helper);
-                    Program.wr(sww.ToString());
+                    Program.write(sww.ToString());
                 }
             }
         }
