@@ -92,7 +92,7 @@ namespace telviRio
             {
                 text = File.ReadAllText(path);
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 return false;
             }
@@ -128,23 +128,17 @@ namespace telviRio
             {
                 WebBrowserExtended.stopOnError = false;
 
-                List<xmlObject> list = new List<xmlObject>();
-
                 logFilePath = "c:\\temp\\log.txt";
                 this.serverSocket = new TcpListener(port);
 
-                int count = 0;
                 this.clientSocket = null;
                 this.serverSocket.Start();
                 saveFileLog(" >> Server Started",false);
                 this.clientSocket = this.serverSocket.AcceptTcpClient();
                 saveFileLog(" >> Accept connection from client",false);
-                count = 0;
-                count++;
 
                 networkStream = this.clientSocket.GetStream();
                 byte[] bytesFrom = new byte[65536];
-                byte[] sendBytes = new byte[100000];
 
                 if (this.clientSocket.ReceiveBufferSize > 0)
                 {
@@ -161,10 +155,10 @@ namespace telviRio
                     // The client's request ends with '$'. Bytes after it are dropped before
                     // parsing. Without a '$', nothing is parsed and the flow goes on with empty
                     // fields.
-                    int i2 = dataFromClient.IndexOf("$");
-                    if (i2 > -1)
+                    int endIndex = dataFromClient.IndexOf("$");
+                    if (endIndex > -1)
                     {
-                        dataFromClient = dataFromClient.Substring(0, i2);
+                        dataFromClient = dataFromClient.Substring(0, endIndex);
                         saveFileLog(dataFromClient, false);
                         XmlDocument xml = new XmlDocument();
                         // A null resolver stops XmlDocument from fetching external entities or
@@ -447,19 +441,17 @@ namespace telviRio
         {
             onLogInCheckError("Podana została nieprawidłowa kwota do zapłaty/nadpłaty " + kwotaNadplatyZaplaty);
         }
-        private void browser_Navigated(object sender, EventArgs e)
+        private void browser_Navigated(object sender, WebBrowserNavigatedEventArgs e)
         {
-            if (e is WebBrowserNavigatedEventArgs)
+            if (e.Url.AbsolutePath == "/yourpit/current" || e.Url.AbsolutePath == "/yourpit/sent/2018")
             {
-                if (((WebBrowserNavigatedEventArgs)e).Url.AbsolutePath == "/yourpit/current" || ((WebBrowserNavigatedEventArgs)e).Url.AbsolutePath == "/yourpit/sent/2018")
-                {
-                    // This script runs in the page after each navigation to the return pages. The
-                    // window flag keeps it from wrapping XMLHttpRequest twice, which would chain
-                    // two listeners and report each response twice. The open wrapper stores the
-                    // request URL in _url so that the send wrapper's load listener can match it.
-                    // setTitle waits one second before writing the response into document.title,
-                    // and the title change is how the data reaches Browser_DocumentTitleChanged.
-                    string script =
+                // This script runs in the page after each navigation to the return pages. The
+                // window flag keeps it from wrapping XMLHttpRequest twice, which would chain
+                // two listeners and report each response twice. The open wrapper stores the
+                // request URL in _url so that the send wrapper's load listener can match it.
+                // setTitle waits one second before writing the response into document.title,
+                // and the title change is how the data reaches Browser_DocumentTitleChanged.
+                string script =
 @"if (!window.__TwojeEpitEvent) { 
 function setTitle(title, timeOut) { if (timeOut) {setTimeout(setTitle, 1000, title); } else {window.document.title = title} }
 window.__TwojeEpitEvent = true;
@@ -475,11 +467,10 @@ window.__TwojeEpitEvent = true;
 })(XMLHttpRequest.prototype.open);}
 ";
 
-                    browser.Document.InvokeScript("eval", new Object[] { script });
-                    yourpitcurrent = true;
+                browser.Document.InvokeScript("eval", new Object[] { script });
+                yourpitcurrent = true;
 
 
-                }
             }
         }
         private void browser_Navigating(object sender, WebBrowserNavigatingEventArgs e)
@@ -613,7 +604,7 @@ window.__TwojeEpitEvent = true;
                     networkStream.Write(sendBytes, 0, sendBytes.Length);
                     networkStream.Flush();
                 }
-                catch (Exception e3)
+                catch (Exception)
                 {
                     end = true;
                 }
@@ -732,35 +723,29 @@ window.__TwojeEpitEvent = true;
                             // spelling of these substrings must match the page exactly, including
                             // the case used in each one.
                             HtmlElementCollection es = browser.Document.Body.GetElementsByTagName("INPUT");
-                            string indexy = "";
                             for (int i = 0; i < es.Count; i++)
                             {
                                 HtmlElement he = es[i];
                                 if (he.OuterHtml.IndexOf("EPitLoginSpouse_identitySpouse") > -1)
                                 {
                                     he.SetAttribute("value", NIPPESELM);
-                                    indexy += (i) + ",";
                                 }
 
                                 if (he.OuterHtml.IndexOf("EPitLoginSpouse_birthDate") > -1)
                                 {
                                     he.SetAttribute("value", dataUrodzeniaM);
-                                    indexy += (i) + ",";
                                 }
                                 if (he.OuterHtml.IndexOf("EPitLoginSpouse_amont1") > -1)
                                 {
                                     he.SetAttribute("value", kwotaPoprzedniRokM);
-                                    indexy += (i) + ",";
                                 }
                                 if (he.OuterHtml.IndexOf("EpitLoginSpouse_amount2") > -1)
                                 {
                                     he.SetAttribute("value", kwotaAktualnyRokM);
-                                    indexy += i;
                                 }
                                 if (he.OuterHtml.IndexOf("EpitLoginSpouse_amount3") > -1)
                                 {
                                     he.SetAttribute("value", kwotaNadplatyZaplatyM);
-                                    indexy += i;
                                 }
 
                                 WaitForLoad("", document);
