@@ -82,8 +82,8 @@ namespace telviRio
                         i++;
                     }
                     string title = "Wybór kontekstu";
-                    string message2 = "Wybierz z listy poniżej kontekst, którego chcesz użyć do zalogowania się na konto Profilu Zaufanego";
-                    new DropDownMessage(title, message2, list, acceptContextHandler).Show();
+                    string message = "Wybierz z listy poniżej kontekst, którego chcesz użyć do zalogowania się na konto Profilu Zaufanego";
+                    new DropDownMessage(title, message, list, acceptContextHandler).Show();
                 }
             }
         }
@@ -117,7 +117,6 @@ namespace telviRio
                     webReq = webRequest(uri);
                     response = webReq.GetResponse();
 
-                    Encoding enc = System.Text.Encoding.GetEncoding("utf-8");
                     Stream responseStream = response.GetResponseStream();
                     // Passing true lets the reader detect the encoding from a byte order mark and
                     // fall back to UTF-8 otherwise.
@@ -402,7 +401,6 @@ namespace telviRio
             string boundary = "---------------------------" + DateTime.Now.Ticks.ToString("x");
 
             byte[] boundarybytes = System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundary + "\r\n");
-            byte[] trailer = System.Text.Encoding.ASCII.GetBytes("--" + boundary + "\r\n");
 
             wr.ContentType = "multipart/form-data; boundary=" + boundary;
             wr.Method = "POST";
@@ -431,8 +429,8 @@ namespace telviRio
                 }
 
                 // The closing boundary ends with "--", which marks the end of the multipart body.
-                byte[] trailer2 = System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundary + "--\r\n"); ;
-                rs.Write(trailer2, 0, trailer2.Length);
+                byte[] trailer = System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundary + "--\r\n");
+                rs.Write(trailer, 0, trailer.Length);
             }
 
             WebResponse wresp = null;
