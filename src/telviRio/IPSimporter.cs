@@ -265,8 +265,8 @@ namespace telviRio
                                     try
                                     {
                                         String dataUr = daneIniFile.GetSetting(String.Format("wariant-{0}", danestWariantyKey), "dataUr");
-                                        DateTime dataRozpDzDateTime = DateTime.ParseExact(dataUr, "dd-MM-yyyy", CultureInfo.CurrentCulture);
-                                        pcr.dataUrodzenia = (dataRozpDzDateTime.Subtract(new DateTime(1970, 1, 1, 0, 0, 0))).TotalMilliseconds.ToString();
+                                        DateTime dataUrDateTime = DateTime.ParseExact(dataUr, "dd-MM-yyyy", CultureInfo.CurrentCulture);
+                                        pcr.dataUrodzenia = (dataUrDateTime.Subtract(new DateTime(1970, 1, 1, 0, 0, 0))).TotalMilliseconds.ToString();
                                     }
                                     catch (Exception)
                                     {
@@ -320,15 +320,15 @@ namespace telviRio
                             }
 
                             //SPRA.DTA                        
-                            string speaFilePath = String.Format(@"{0}\{1}\{2}", ipsPath, spodatNazwyKey, @"SPRA.DTA");
-                            string praeFilePath = String.Format(@"{0}\{1}\{2}", ipsPath, spodatNazwyKey, @"PRAC.DTA");
+                            string spraFilePath = String.Format(@"{0}\{1}\{2}", ipsPath, spodatNazwyKey, @"SPRA.DTA");
+                            string pracFilePath = String.Format(@"{0}\{1}\{2}", ipsPath, spodatNazwyKey, @"PRAC.DTA");
 
-                            if (File.Exists(speaFilePath) == true && File.Exists(praeFilePath) == true)
+                            if (File.Exists(spraFilePath) == true && File.Exists(pracFilePath) == true)
                             {
-                                IniParser speaIniFile = new IniParser(speaFilePath);
-                                IniParser praeIniFile = new IniParser(praeFilePath);
+                                IniParser spraIniFile = new IniParser(spraFilePath);
+                                IniParser pracIniFile = new IniParser(pracFilePath);
 
-                                String[] spraNazwyKeys = speaIniFile.EnumSection("nazwy");
+                                String[] spraNazwyKeys = spraIniFile.EnumSection("nazwy");
 
                                 spodat.pracownicy = new List<PersonCompanyRecord>();
                                 foreach (String spraNazwyKey in spraNazwyKeys)
@@ -341,94 +341,94 @@ namespace telviRio
                                     spodatPracownicy.RodzajPodatnika = "2";
                                     spodatPracownicy.IPS_prac_id = spodat.key + "_" + spraNazwyKey;
 
-                                    spodatPracownicy.KodUrzedu = praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "US_f");
-                                    spodatPracownicy.NIP = praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "NIP_f");
-                                    spodatPracownicy.nazwisko = praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "nazwisko");
-                                    spodatPracownicy.drugieImie = praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "imie2");
-                                    spodatPracownicy.pierwszeImie = praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "imie1");
-                                    spodatPracownicy.imieOjca = praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "imieOjca");
-                                    spodatPracownicy.imieMatki = praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "imieMatki");
+                                    spodatPracownicy.KodUrzedu = pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "US_f");
+                                    spodatPracownicy.NIP = pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "NIP_f");
+                                    spodatPracownicy.nazwisko = pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "nazwisko");
+                                    spodatPracownicy.drugieImie = pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "imie2");
+                                    spodatPracownicy.pierwszeImie = pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "imie1");
+                                    spodatPracownicy.imieOjca = pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "imieOjca");
+                                    spodatPracownicy.imieMatki = pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "imieMatki");
 
                                     try
                                     {
-                                        String dataUr = praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "dataUr");
-                                        DateTime dataRozpDzDateTime = DateTime.ParseExact(dataUr, "dd-MM-yyyy", CultureInfo.CurrentCulture);
-                                        spodatPracownicy.dataUrodzenia = (dataRozpDzDateTime.Subtract(new DateTime(1970, 1, 1, 0, 0, 0))).TotalMilliseconds.ToString();
+                                        String dataUr = pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "dataUr");
+                                        DateTime dataUrDateTime = DateTime.ParseExact(dataUr, "dd-MM-yyyy", CultureInfo.CurrentCulture);
+                                        spodatPracownicy.dataUrodzenia = (dataUrDateTime.Subtract(new DateTime(1970, 1, 1, 0, 0, 0))).TotalMilliseconds.ToString();
                                     }
                                     catch (Exception)
                                     {
                                         spodatPracownicy.dataUrodzenia = null;
                                     }
 
-                                    spodatPracownicy.miejsceUrodzenia = praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "miejsce_ur");
-                                    spodatPracownicy.PESEL = praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "pesel");
+                                    spodatPracownicy.miejsceUrodzenia = pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "miejsce_ur");
+                                    spodatPracownicy.PESEL = pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "pesel");
 
-                                    spodatPracownicy.Kraj = praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "kraj_f");
-                                    spodatPracownicy.Wojewodztwo = praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "woj_f");
-                                    spodatPracownicy.Gmina = praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "gmina_f");
-                                    spodatPracownicy.Ulica = praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "ulica_f");
-                                    spodatPracownicy.NrDomu = praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "nrDomu_f");
-                                    spodatPracownicy.NrLokalu = praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "nrLok_f");
-                                    spodatPracownicy.Miejscowosc = praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "miejsc_f");
-                                    spodatPracownicy.KodPocztowy = praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "kodPoczt_f");
-                                    spodatPracownicy.Poczta = praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "poczta_f");
-                                    spodatPracownicy.Skrytka = praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "skr_f");
-                                    spodatPracownicy.Telefon = praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "telefon_f");
-                                    spodatPracownicy.Faks = praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "faks_f");
-                                    spodatPracownicy.Powiat = praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "powiat_f");
-
-                                    //Zameldowanie
-                                    spodatPracownicy.krajZameldowanie = praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "_w2_kraj_f");
-                                    spodatPracownicy.WojewodztwoZameldowanie = praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "_w2_woj_f");
-                                    spodatPracownicy.PowiatZameldowanie = praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "_w2_powiat_f");
-
-
-                                    spodatPracownicy.nazwiskoRodowe = praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "nazwRodowe");
-                                    spodatPracownicy.DONumer = praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "dowOsob");
-                                    spodatPracownicy.plec = praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "plec");
-
-                                    spodatPracownicy.obywatelstwo = praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "obywatelstwo");
-
-                                    spodatPracownicy.USKonto = praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "konto_bank_us_f");
+                                    spodatPracownicy.Kraj = pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "kraj_f");
+                                    spodatPracownicy.Wojewodztwo = pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "woj_f");
+                                    spodatPracownicy.Gmina = pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "gmina_f");
+                                    spodatPracownicy.Ulica = pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "ulica_f");
+                                    spodatPracownicy.NrDomu = pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "nrDomu_f");
+                                    spodatPracownicy.NrLokalu = pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "nrLok_f");
+                                    spodatPracownicy.Miejscowosc = pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "miejsc_f");
+                                    spodatPracownicy.KodPocztowy = pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "kodPoczt_f");
+                                    spodatPracownicy.Poczta = pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "poczta_f");
+                                    spodatPracownicy.Skrytka = pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "skr_f");
+                                    spodatPracownicy.Telefon = pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "telefon_f");
+                                    spodatPracownicy.Faks = pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "faks_f");
+                                    spodatPracownicy.Powiat = pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "powiat_f");
 
                                     //Zameldowanie
-                                    spodatPracownicy.UlicaZameldowanie = praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "_w2_ulica_f");
-                                    spodatPracownicy.NrDomuZameldowanie = praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "_w2_nrDomu_f");
-                                    spodatPracownicy.NrLokaluZameldowanie = praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "_w2_nrLok_f");
-                                    spodatPracownicy.MiejscowoscZameldowanie = praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "_w2_miejsc_f");
-                                    spodatPracownicy.KodPocztowyZameldowanie = praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "_w2_kodPoczt_f");
-                                    spodatPracownicy.PocztaZameldowanie = praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "_w2_poczta_f");
+                                    spodatPracownicy.krajZameldowanie = pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "_w2_kraj_f");
+                                    spodatPracownicy.WojewodztwoZameldowanie = pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "_w2_woj_f");
+                                    spodatPracownicy.PowiatZameldowanie = pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "_w2_powiat_f");
 
-                                    spodatPracownicy.SkrPocztZamieszkania = praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "_w2_skr_f");
-                                    spodatPracownicy.TelefonZamieszkania = praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "_w2_telefon_f");
-                                    spodatPracownicy.FaxZamieszkania = praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "_w2_faks_f");
-                                    spodatPracownicy.GminaZameldowanie = praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "_w2_gmina_f");
+
+                                    spodatPracownicy.nazwiskoRodowe = pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "nazwRodowe");
+                                    spodatPracownicy.DONumer = pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "dowOsob");
+                                    spodatPracownicy.plec = pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "plec");
+
+                                    spodatPracownicy.obywatelstwo = pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "obywatelstwo");
+
+                                    spodatPracownicy.USKonto = pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "konto_bank_us_f");
+
+                                    //Zameldowanie
+                                    spodatPracownicy.UlicaZameldowanie = pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "_w2_ulica_f");
+                                    spodatPracownicy.NrDomuZameldowanie = pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "_w2_nrDomu_f");
+                                    spodatPracownicy.NrLokaluZameldowanie = pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "_w2_nrLok_f");
+                                    spodatPracownicy.MiejscowoscZameldowanie = pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "_w2_miejsc_f");
+                                    spodatPracownicy.KodPocztowyZameldowanie = pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "_w2_kodPoczt_f");
+                                    spodatPracownicy.PocztaZameldowanie = pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "_w2_poczta_f");
+
+                                    spodatPracownicy.SkrPocztZamieszkania = pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "_w2_skr_f");
+                                    spodatPracownicy.TelefonZamieszkania = pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "_w2_telefon_f");
+                                    spodatPracownicy.FaxZamieszkania = pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "_w2_faks_f");
+                                    spodatPracownicy.GminaZameldowanie = pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "_w2_gmina_f");
 
                                     // The four parts are joined with no separator. A missing part
                                     // contributes an empty string, because String.Format renders
                                     // null as empty.
-                                    spodatPracownicy.KodZUS = String.Format("{0}{1}{2}{3}", praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "kodTytUa"),
-                                        praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "kodTytUb"),
-                                        praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "kodTytUc"),
-                                        praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "kodTytUd"));
-                                    spodatPracownicy.WymiarCzasuPrA = praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "wymiarCzasuA");
-                                    spodatPracownicy.WymiarCzasuPrB = praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "wymiarCzasuB");
+                                    spodatPracownicy.KodZUS = String.Format("{0}{1}{2}{3}", pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "kodTytUa"),
+                                        pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "kodTytUb"),
+                                        pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "kodTytUc"),
+                                        pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "kodTytUd"));
+                                    spodatPracownicy.WymiarCzasuPrA = pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "wymiarCzasuA");
+                                    spodatPracownicy.WymiarCzasuPrB = pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "wymiarCzasuB");
 
-                                    spodatPracownicy.KasaChorychKod = praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "kodKCh");
-                                    spodatPracownicy.KasaChorychNazwa = praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "nazwaKCh");
+                                    spodatPracownicy.KasaChorychKod = pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "kodKCh");
+                                    spodatPracownicy.KasaChorychNazwa = pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "nazwaKCh");
                                     try
                                     {
-                                        String dataUr = praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "dataKCh");
-                                        DateTime dataRozpDzDateTime = DateTime.ParseExact(dataUr, "dd-MM-yyyy", CultureInfo.CurrentCulture);
-                                        spodatPracownicy.KasaChorychDataPrzystap = (dataRozpDzDateTime.Subtract(new DateTime(1970, 1, 1, 0, 0, 0))).TotalMilliseconds.ToString();
+                                        String dataKCh = pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "dataKCh");
+                                        DateTime dataKChDateTime = DateTime.ParseExact(dataKCh, "dd-MM-yyyy", CultureInfo.CurrentCulture);
+                                        spodatPracownicy.KasaChorychDataPrzystap = (dataKChDateTime.Subtract(new DateTime(1970, 1, 1, 0, 0, 0))).TotalMilliseconds.ToString();
                                     }
                                     catch (Exception)
                                     {
                                         spodatPracownicy.KasaChorychDataPrzystap = null;
                                     }
 
-                                    spodatPracownicy.NazwaBanku = praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "bank");
-                                    spodatPracownicy.Rachunek = praeIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "kontoBank");
+                                    spodatPracownicy.NazwaBanku = pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "bank");
+                                    spodatPracownicy.Rachunek = pracIniFile.GetSetting(String.Format("prac_{0}", spraNazwyKey), "kontoBank");
                                 }
                             }
 
@@ -526,19 +526,19 @@ namespace telviRio
 
             /*Zapisywanie danych do pliku XML*/
             StringWriter stringWriter = new StringWriter(new StringBuilder());
-            XmlSerializer xsWelcome = new XmlSerializer(resultImportData.GetType());
+            XmlSerializer serializer = new XmlSerializer(resultImportData.GetType());
             XmlSerializerNamespaces namespaces = new XmlSerializerNamespaces();
             // The empty namespaces object stops the serializer from adding its default xsi and xsd
             // declarations to the root element.
-            xsWelcome.Serialize(stringWriter, resultImportData, namespaces);
+            serializer.Serialize(stringWriter, resultImportData, namespaces);
 
             // This overwrites any existing file at filePath, in the encoding that the XML
             // declaration names. WriteLine appends a trailing newline after the XML. The file is
             // closed also when a write fails.
             using (System.IO.StreamWriter file = new System.IO.StreamWriter(filePath, false, Encoding.Unicode))
             {
-                string menuXML = stringWriter.ToString();
-                file.WriteLine(menuXML);
+                string xml = stringWriter.ToString();
+                file.WriteLine(xml);
                 file.Flush();
             }
         }        
