@@ -70,8 +70,8 @@ namespace telviRio
                     cmd.Connection = con;
                     cmd.CommandText = "SELECT k.Nazwisko AS k_Nazwisko, t.Nazwisko AS t_Nazwisko, k.Nazwa AS k_Nazwa, k.*, t.* FROM Kontrahent k LEFT JOIN Kontakt t ON t.Kontrahent_id = k.Id;";
 
-                    string[] lines = File.ReadAllLines("KR.dat");
-                    string[] lines2 = File.ReadAllLines("Woj.dat");
+                    string[] kraje = File.ReadAllLines("KR.dat");
+                    string[] wojewodztwa = File.ReadAllLines("Woj.dat");
 
                     using (SQLiteDataReader rdr = cmd.ExecuteReader())
                     {
@@ -92,16 +92,16 @@ namespace telviRio
                                     int kraj;
                                     int.TryParse(rdr["Kraj"].ToString(), out kraj);
 
-                                    // Code n maps to lines[n - 1]. A value that does not parse
+                                    // Code n maps to kraje[n - 1]. A value that does not parse
                                     // leaves kraj at 0, which throws and ends the row loop.
-                                    personCompanyRecord.KodKraju = lines[kraj - 1];
+                                    personCompanyRecord.KodKraju = kraje[kraj - 1];
                                 }
                                 if (rdr["Wojewodztwo"].ToString() != "0")
                                 {
                                     int woj;
                                     int.TryParse(rdr["Wojewodztwo"].ToString(), out woj);
 
-                                    personCompanyRecord.Wojewodztwo = lines2[woj - 1];
+                                    personCompanyRecord.Wojewodztwo = wojewodztwa[woj - 1];
                                 }
                                 personCompanyRecord.MiejscowoscKor = rdr["MiejscowoscKorespondencja"].ToString();
                                 personCompanyRecord.PowiatKor = rdr["PowiatKorespondencja"].ToString();
@@ -117,14 +117,14 @@ namespace telviRio
                                     int kraj;
                                     int.TryParse(rdr["KrajKorespondencja"].ToString(), out kraj);
 
-                                    personCompanyRecord.KrajKor = lines[kraj - 1];
+                                    personCompanyRecord.KrajKor = kraje[kraj - 1];
                                 }
                                 if (rdr["WojewodztwoKorespondencja"].ToString() != "0")
                                 {
                                     int woj;
                                     int.TryParse(rdr["WojewodztwoKorespondencja"].ToString(), out woj);
 
-                                    personCompanyRecord.WojewodztwoKor = lines2[woj - 1];
+                                    personCompanyRecord.WojewodztwoKor = wojewodztwa[woj - 1];
                                 }
                                 personCompanyRecord.Miejscowosc = rdr["Miejscowosc"].ToString();
                                 personCompanyRecord.Powiat = rdr["Powiat"].ToString();
@@ -224,8 +224,8 @@ namespace telviRio
                         // Both lookup files are read from the application folder, so they resolve
                         // to the same place whatever the current directory is. Line n of each file
                         // serves database code n.
-                        string[] lines = File.ReadAllLines(AppDomain.CurrentDomain.BaseDirectory + "KR.dat");
-                        string[] lines2 = File.ReadAllLines(AppDomain.CurrentDomain.BaseDirectory + "Woj.dat");
+                        string[] kraje = File.ReadAllLines(AppDomain.CurrentDomain.BaseDirectory + "KR.dat");
+                        string[] wojewodztwa = File.ReadAllLines(AppDomain.CurrentDomain.BaseDirectory + "Woj.dat");
 
                     
                         using (SQLiteDataReader rdr = cmd.ExecuteReader())
@@ -251,24 +251,24 @@ namespace telviRio
                                     personCompanyRecord.czyPESEL = rdr["IdentyfikatorPodatkowy"].ToString() == "2" ? "2" : "1";
                                     // A code of 0 means no country and leaves KodKraju unset. Any
                                     // other value must parse to a number from 1 to the number of
-                                    // lines in KR.dat: code 1 maps to lines[0], and a missing or
-                                    // non-numeric value leaves kraj at 0, so lines[-1] throws and
+                                    // lines in KR.dat: code 1 maps to kraje[0], and a missing or
+                                    // non-numeric value leaves kraj at 0, so kraje[-1] throws and
                                     // reading stops.
                                     if (rdr["Kraj"].ToString() != "0")
                                     {
                                         int kraj;
                                         int.TryParse(rdr["Kraj"].ToString(), out kraj);
 
-                                        personCompanyRecord.KodKraju = lines[kraj - 1];
+                                        personCompanyRecord.KodKraju = kraje[kraj - 1];
                                     }
                                     // Same rule as the country code, using Woj.dat: code 3 maps to
-                                    // lines2[2].
+                                    // wojewodztwa[2].
                                     if (rdr["Wojewodztwo"].ToString() != "0")
                                     {
                                         int woj;
                                         int.TryParse(rdr["Wojewodztwo"].ToString(), out woj);
 
-                                        personCompanyRecord.Wojewodztwo = lines2[woj - 1];
+                                        personCompanyRecord.Wojewodztwo = wojewodztwa[woj - 1];
                                     }
                                     personCompanyRecord.MiejscowoscKor = rdr["MiejscowoscKorespondencja"].ToString();
                                     personCompanyRecord.PowiatKor = rdr["PowiatKorespondencja"].ToString();
@@ -284,14 +284,14 @@ namespace telviRio
                                         int kraj;
                                         int.TryParse(rdr["KrajKorespondencja"].ToString(), out kraj);
 
-                                        personCompanyRecord.KrajKor = lines[kraj - 1];
+                                        personCompanyRecord.KrajKor = kraje[kraj - 1];
                                     }
                                     if (rdr["WojewodztwoKorespondencja"].ToString() != "0")
                                     {
                                         int woj;
                                         int.TryParse(rdr["WojewodztwoKorespondencja"].ToString(), out woj);
 
-                                        personCompanyRecord.WojewodztwoKor = lines2[woj - 1];
+                                        personCompanyRecord.WojewodztwoKor = wojewodztwa[woj - 1];
                                     }
                                     personCompanyRecord.Miejscowosc = rdr["Miejscowosc"].ToString();
                                     personCompanyRecord.Powiat = rdr["Powiat"].ToString();
@@ -478,9 +478,9 @@ namespace telviRio
             System.Data.OleDb.OleDbConnection conn = new System.Data.OleDb.OleDbConnection(strConn);
 
             // The trailing $ addresses a whole worksheet rather than a named range.
-            System.Data.OleDb.OleDbDataAdapter cmd = new System.Data.OleDb.OleDbDataAdapter(string.Format("select * from [{0}$]", sheetName), conn);
+            System.Data.OleDb.OleDbDataAdapter adapter = new System.Data.OleDb.OleDbDataAdapter(string.Format("select * from [{0}$]", sheetName), conn);
 
-            cmd.Fill(tbContainer);
+            adapter.Fill(tbContainer);
 
 
             return tbContainer;
