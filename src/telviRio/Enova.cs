@@ -241,14 +241,14 @@ namespace telviRio
 
                                     if (person.KodZUS != "0" && person.KodZUS != "")
                                     {
-                                        int IDWoj;
-                                        Int32.TryParse(person.KodZUS, out IDWoj);
+                                        int IDTytUbez;
+                                        Int32.TryParse(person.KodZUS, out IDTytUbez);
                                         // TytUbezp.dat is read as one code per line, and the
                                         // stored number is a 1-based index into it, so a value of
-                                        // 3 picks the third line. If TryParse fails, IDWoj is 0
+                                        // 3 picks the third line. If TryParse fails, IDTytUbez is 0
                                         // and the index becomes -1, which throws. The inner catch
                                         // then logs the row and this person is never added.
-                                        person.KodZUS = ArrTytUbez[IDWoj - 1];
+                                        person.KodZUS = ArrTytUbez[IDTytUbez - 1];
                                         // The final insurance code is the line from TytUbezp.dat
                                         // followed by the pension-right code and then the
                                         // disability-degree code, with no separator between them.
