@@ -719,7 +719,7 @@ namespace telviRio
         /// stays whole. The indexes it returns are positions after the earlier removals, and ties
         /// go to the earliest position.
         /// </summary>
-        private static List<int> getIndexsOfThreeTheBigest(List<decimal> lista, StringCollection nazwy, List<object> saveTo)
+        private static List<int> getIndexesOfThreeBiggest(List<decimal> lista, StringCollection nazwy, List<object> saveTo)
         {
             string[] nazwyFaktur = new string[nazwy.Count];
             nazwy.CopyTo(nazwyFaktur, 0);

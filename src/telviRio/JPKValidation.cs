@@ -94,9 +94,9 @@ namespace telviRio
             checkDowody(jpk_helper.dowodySprzedazy, firstSprzedaz, "sprzedaży", file);
             checkDowody(jpk_helper.dowodyZakupu, firstZakup, "zakupu", file);
             jpk_helper.PozycjeSprzedazy.Clear();
-            getIndexsOfThreeTheBigest(jpk_helper.kwotaSprzedazy, jpk_helper.dowodySprzedazy, jpk_helper.PozycjeSprzedazy);
+            getIndexesOfThreeBiggest(jpk_helper.kwotaSprzedazy, jpk_helper.dowodySprzedazy, jpk_helper.PozycjeSprzedazy);
             jpk_helper.PozycjeZakupu.Clear();
-            getIndexsOfThreeTheBigest(jpk_helper.kwotaZakupu, jpk_helper.dowodyZakupu, jpk_helper.PozycjeZakupu);
+            getIndexesOfThreeBiggest(jpk_helper.kwotaZakupu, jpk_helper.dowodyZakupu, jpk_helper.PozycjeZakupu);
         }
 
         /// <summary>

@@ -75,8 +75,8 @@ namespace telviRio
                   catch (Exception exception2)
                   {
                      string originalText = (absoluteUri != null) ? absoluteUri.ToString() : null;
-                     string selmeViaText = (selmeviaUri != null) ? selmeviaUri.ToString() : null;
-                     throw new Exception("Nie znaleziono schematu: " + originalText + ", " + selmeViaText + ". " + exception2.Message, exception2);
+                     string selmeviaText = (selmeviaUri != null) ? selmeviaUri.ToString() : null;
+                     throw new Exception("Nie znaleziono schematu: " + originalText + ", " + selmeviaText + ". " + exception2.Message, exception2);
                   }
                }
                return result;
