@@ -185,11 +185,9 @@ namespace telviRio
                                     pcr.nazwa = daneIniFile.GetSetting(String.Format("wariant-{0}", danestWariantyKey), "skrot");
 
                                     String radio_nieFiz = daneIniFile.GetSetting(String.Format("wariant-{0}", danestWariantyKey), "radio_nieFiz");
-                                    String radio_Fiz = daneIniFile.GetSetting(String.Format("wariant-{0}", danestWariantyKey), "radio_Fiz");
                                     pcr.czyFirma = "1";
                                     // Only the exact string "1" in radio_nieFiz gives type "1".
-                                    // Anything else, including a missing key, gives "2". The
-                                    // radio_Fiz value read above is not consulted.
+                                    // Anything else, including a missing key, gives "2".
                                     pcr.RodzajPodatnika = (radio_nieFiz == "1") ? "1" : "2";
 
                                     pcr.REGON = daneIniFile.GetSetting(String.Format("wariant-{0}", danestWariantyKey), "regon");
