@@ -108,6 +108,8 @@ namespace telviRio
 
     /// <summary>
     /// Collects the totals, row counts, messages and per-row lists gathered from the JPK files.
+    /// The printed result lists these fields before those of JPKHelper.cs, as this file is
+    /// compiled first.
     /// </summary>
     public partial class JPKHelper
     {
